@@ -55,9 +55,9 @@ namespace PressF8.Site
                     {
                         Handle(context.Request, context.Response);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        Reply(context.Response, 500, "text/plain", ex.Message);
+                        context.Response.Abort();
                     }
                 }
             }) { IsBackground = true }.Start();
