@@ -16,7 +16,7 @@ namespace PressF8.Core
         private int _y;
 
         /// <summary>site_url; por defecto el puerto del stand-in del sitio.</summary>
-        public string SiteUrl { get; set; } = "http://localhost:5080/";
+        public string SiteUrl { get; private set; } = "http://localhost:5080/";
 
         /// <summary>update_base_url; si falta, el mismo site_url.</summary>
         public string UpdateBaseUrl
