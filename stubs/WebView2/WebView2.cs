@@ -210,7 +210,7 @@ namespace Microsoft.Web.WebView2.WinForms
         private void Activate()
         {
             var link = _links.SelectedItem as Link;
-            if (link == null || CoreWebView2 == null)
+            if (link == null)
                 return;
             if (link.NewWindow)
                 CoreWebView2.OpenNewWindow(link.Href);

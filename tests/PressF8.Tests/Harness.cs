@@ -21,6 +21,7 @@ namespace PressF8.Tests
     {
         public static readonly string FilesDir = Path.Combine(Path.GetTempPath(), "pf8-files-" + Guid.NewGuid().ToString("N"));
         public static readonly string SiteUrl;
+        public static readonly string ShellExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PressF8.exe");
 
         static Harness()
         {
@@ -105,8 +106,7 @@ namespace PressF8.Tests
         /// <summary>The built PressF8.exe under mono, as the start script runs it.</summary>
         public static Process RunShell(string arguments)
         {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PressF8.exe");
-            return Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false });
+            return Process.Start(new ProcessStartInfo("mono", "\"" + ShellExe + "\" " + arguments) { UseShellExecute = false });
         }
 
         public static string Post(string url, string contentType, string body)

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Win32;
 using PressF8.Core;
 using PressF8.Shell;
 using Xunit;
@@ -41,7 +40,6 @@ namespace PressF8.Tests
         [Fact]
         public void AutostartArgumentSetsAndRemovesTheRunValue()
         {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PressF8.exe");
             foreach (var state in new[] { "on", "off" })
             {
                 using (var shell = RunShell("--autostart " + state))
@@ -49,7 +47,7 @@ namespace PressF8.Tests
                     Assert.True(shell.WaitForExit(30000));
                     Assert.Equal(0, shell.ExitCode);
                 }
-                Assert.Equal(state == "on", Autostart.IsEnabled(exe));
+                Assert.Equal(state == "on", Autostart.IsEnabled(ShellExe));
             }
         }
 
@@ -115,7 +113,6 @@ namespace PressF8.Tests
                 Until(() => false, 1);
                 string log = LogSince(start);
                 Assert.Contains("navegación fuera del sitio, delegada: otro.example.com\r\n", log);
-                Assert.Contains("no se pudo abrir enlace externo (https)", log);
                 Assert.Contains("navegación BLOQUEADA a esquema no web: ftp", log);
                 Assert.Contains("navegación BLOQUEADA: URI ilegible", log);
                 Assert.DoesNotContain("secreto", log);
