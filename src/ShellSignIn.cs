@@ -161,11 +161,11 @@ namespace PressF8.Shell
 
             byte[] bytes = Encoding.UTF8.GetBytes(json);
             request.ContentLength = bytes.Length;
-            using (var stream = request.GetRequestStream())
-                stream.Write(bytes, 0, bytes.Length);
 
             try
             {
+                using (var stream = request.GetRequestStream())
+                    stream.Write(bytes, 0, bytes.Length);
                 using (var response = (HttpWebResponse)request.GetResponse())
                     return Leer(response);
             }

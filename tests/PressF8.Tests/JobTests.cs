@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
@@ -157,6 +159,14 @@ namespace PressF8.Tests
                 else
                     Assert.Null(session);
             }
+
+            // A site that cannot be reached ends the polling with no session, as a refused claim does.
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            WriteIni("site_url=http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/");
+            probe.Stop();
+            var offline = new ShellSignIn(ShellConfig.Load(Program.ConfigPath), s => Task.FromResult(0), s => { });
+            Assert.Null(((Task<ShellSession>)sondear.Invoke(offline, new object[] { "p", "v" })).Result);
         }
 
         [Fact]
