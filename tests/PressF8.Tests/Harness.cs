@@ -26,12 +26,19 @@ namespace PressF8.Tests
         static Harness()
         {
             Directory.CreateDirectory(FilesDir);
+            int port = FreePort();
+            new SiteServer(port, FilesDir).Start();
+            SiteUrl = "http://localhost:" + port + "/";
+        }
+
+        /// <summary>A loopback port that nothing listens on.</summary>
+        public static int FreePort()
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            new SiteServer(port, FilesDir).Start();
-            SiteUrl = "http://localhost:" + port + "/";
+            return port;
         }
 
         /// <summary>Writes shell.ini pointing at the stand-in, plus the given lines.</summary>

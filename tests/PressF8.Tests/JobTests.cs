@@ -1,8 +1,6 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
@@ -161,10 +159,7 @@ namespace PressF8.Tests
             }
 
             // A site that cannot be reached ends the polling with no session, as a refused claim does.
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            WriteIni("site_url=http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/");
-            probe.Stop();
+            WriteIni("site_url=http://localhost:" + FreePort() + "/");
             var offline = new ShellSignIn(ShellConfig.Load(Program.ConfigPath), s => Task.FromResult(0), s => { });
             Assert.Null(((Task<ShellSession>)sondear.Invoke(offline, new object[] { "p", "v" })).Result);
         }
