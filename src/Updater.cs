@@ -47,10 +47,10 @@ namespace PressF8.Shell
 
         private static void Check(ShellConfig config, string configPath, string currentVersion, Form owner)
         {
-            var base0 = config.UpdateBaseUrl.TrimEnd('/');
+            var baseUrl = config.UpdateBaseUrl.TrimEnd('/');
             Uri manifestUri;
             // The manifest path is fixed under update_base_url.
-            if (!Uri.TryCreate(base0 + "/shell-files/version.json", UriKind.Absolute, out manifestUri))
+            if (!Uri.TryCreate(baseUrl + "/shell-files/version.json", UriKind.Absolute, out manifestUri))
             {
                 ShellLog.Write("auto-update: update_base_url ilegible — se ignora");
                 return;
