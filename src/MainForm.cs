@@ -115,8 +115,7 @@ namespace PressF8.Shell
             Controls.Add(topBar);
             _webView.BringToFront();
 
-            // 8 * 60 * 60 * 1000 = 28,800,000 ms, which fits in int. The timer starts only after
-            // the WebView has initialized.
+            // The timer starts only after the WebView has initialized.
             _updateTimer.Interval = UpdateRecheckHours * 60 * 60 * 1000;
             _updateTimer.Tick += (s, e) => Updater.CheckInBackground(_config, Program.ConfigPath, Program.AppVersion, this);
 

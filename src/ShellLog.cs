@@ -13,8 +13,7 @@ namespace PressF8.Shell
     public static class ShellLog
     {
         /// <summary>
-        /// 200 * 1024 = 204800 bytes. The size is checked before each write, so the file can pass
-        /// the cap by one line.
+        /// The size is checked before each write, so the file can pass the cap by one line.
         /// </summary>
         private const long MaxLogBytes = 200 * 1024;
 

@@ -123,8 +123,8 @@ namespace PressF8.Shell
         private async Task<ShellSession> Sondear(string pairing, string verifier)
         {
             string cuerpo = "{\"pairing\":\"" + pairing + "\",\"code_verifier\":\"" + verifier + "\"}";
-            // 300 / 2 = 150 attempts. Each attempt waits 2 s plus up to 15 s of request time, so
-            // the total wait can run past 300 s.
+            // Each attempt waits PollSeconds plus up to TimeoutMs of request time, so the total wait
+            // can run past MaxSeconds.
             int intentos = MaxSeconds / PollSeconds;
 
             for (int i = 0; i < intentos; i++)

@@ -228,15 +228,14 @@ namespace PressF8.Shell
             using (var input = ThrowIfRedirect(response))
             using (var file = File.Create(destination))
             {
-                // 81920 bytes per read.
                 var buffer = new byte[81920];
                 long copied = 0;
                 int read;
                 while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     copied += read;
-                    // The count is checked before writing, so the file never holds more than 100 *
-                    // 1024 * 1024 = 104857600 bytes.
+                    // The count is checked before writing, so the file never holds more than
+                    // MaxDownloadBytes.
                     if (copied > MaxDownloadBytes)
                         throw new InvalidOperationException("el instalador excede el máximo esperado");
                     file.Write(buffer, 0, read);
