@@ -17,7 +17,7 @@ using static PressF8.Tests.Harness;
 
 namespace PressF8.Tests
 {
-    /// <summary>One test a job of shared/PLAN.md, through the program as it joins its parts.</summary>
+    /// <summary>One test a job of the shell, through the program as it joins its parts.</summary>
     public class JobTests
     {
         private static readonly string InstallerLog = Path.Combine(
